@@ -25,6 +25,9 @@ namespace DressmakerThai
 
         internal static TMP_FontAsset ThaiFont;
         private static readonly HashSet<int> _done = new HashSet<int>();
+        // Old Thai fonts as found before StripThai emptied them, so that they still leave the
+        // fallbacks of fonts wired after them.
+        private static readonly HashSet<TMP_FontAsset> _oldThai = new HashSet<TMP_FontAsset>();
 
         private static ConfigEntry<float> _ascentEm, _descentEm;
         private static ConfigEntry<string> _debugMatch;
@@ -162,6 +165,7 @@ namespace DressmakerThai
                     if (list == null) { list = new List<TMP_FontAsset>(); fa.fallbackFontAssetTable = list; }
                     list.RemoveAll(IsOldThaiFontSafe);
                     list.Insert(0, ThaiFont);
+                    if (IsOldThaiFontSafe(fa)) _oldThai.Add(fa);
                     StripThai(fa);
                     var fi = fa.faceInfo;
                     if (fi.pointSize > 0)
@@ -175,7 +179,7 @@ namespace DressmakerThai
 
         private static bool IsOldThaiFontSafe(TMP_FontAsset f)
         {
-            try { return f != null && IsOldThaiFont(f); } catch { return false; }
+            try { return f != null && (_oldThai.Contains(f) || IsOldThaiFont(f)); } catch { return false; }
         }
 
         // Remove Thai/PUA glyphs from other fonts so lookups fall through to
