@@ -571,7 +571,7 @@ namespace DressmakerThai
         static readonly AccessTools.FieldRef<TMP_Text, VerticalAlignmentOptions> VAlign =
             AccessTools.FieldRefAccess<TMP_Text, VerticalAlignmentOptions>("m_VerticalAlignment");
         static int _logged;
-        static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        internal static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
         {
             foreach (Type ty in new[] { typeof(TextMeshProUGUI), typeof(TextMeshPro) })
             {
@@ -590,5 +590,37 @@ namespace DressmakerThai
                 Plugin.L.LogInfo("[DressmakerThai] midline->middle: " + __instance.gameObject.name +
                     " '" + __instance.text.Replace("\u200b", "").Replace("\n", " ") + "'");
         }
+    }
+
+    // Stock TMP adds a GPOS-positioned mark's yPlacement to its ascent line, so a stacked tone mark
+    // raises the line's ascender. Unless MarkLiftsLine is on, that added value becomes 0; the mark
+    // itself keeps its place.
+    [HarmonyPatch]
+    static class Patch_MarkLiftsLine
+    {
+        static IEnumerable<MethodBase> TargetMethods()
+        {
+            MethodInfo own = AccessTools.DeclaredMethod(typeof(TMP_Text), "GenerateTextMesh");
+            if (own != null) yield return own;
+            foreach (MethodBase m in Patch_GeometryAlignment.TargetMethods()) yield return m;
+        }
+        // The first "call get_yPlacement; add; stloc" passes the value through Lift; a method without
+        // it is left as it is.
+        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            var code = new List<CodeInstruction>(instructions);
+            MethodInfo getter = AccessTools.PropertyGetter(typeof(GlyphValueRecord), "yPlacement");
+            for (int i = 0; i + 2 < code.Count; i++)
+            {
+                if (code[i].Calls(getter) && code[i + 1].opcode == System.Reflection.Emit.OpCodes.Add &&
+                    code[i + 2].opcode.Name.StartsWith("stloc"))
+                {
+                    code.Insert(i + 1, CodeInstruction.Call(typeof(Patch_MarkLiftsLine), nameof(Lift)));
+                    break;
+                }
+            }
+            return code;
+        }
+        static float Lift(float yPlacement) => Plugin._markLiftsLine.Value ? yPlacement : 0f;
     }
 }

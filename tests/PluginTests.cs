@@ -36,8 +36,8 @@ public class PluginTests
         Assert.Contains("[DressmakerThai] 2 translations loaded", StartLog);
         Assert.Contains("[Info   :Dressmaker Thai] [DressmakerThai] patches applied", StartLog);
         // Backing arrays 3, TryAddCharacterInternal, 2 settings getters, LoadDefaultSettings,
-        // GenerateTextMesh 2, text setter.
-        Assert.Equal(10, Harmony.GetAllPatchedMethods().Count());
+        // GenerateTextMesh 3, text setter.
+        Assert.Equal(11, Harmony.GetAllPatchedMethods().Count());
     }
 
     [Fact]
@@ -123,6 +123,23 @@ public class PluginTests
         DumpMatch.text = "Save game again";
         Time.Advance(2f);
         Assert.Equal(1, Count(Log.ToString(), "dump 'Save game again' path=Root/Panel/Save"));
+    }
+
+    [Fact]
+    public void MarkLiftsLine_OffKeepsMaliAscender_OnRaisesItByTheMarks()
+    {
+        var features = Plugin.ThaiFont.fontFeatureTable;
+        features.MarkToBaseAdjustmentRecords.Add(new MarkAdjustmentRecord { baseGlyphID = 0x0E0A, markGlyphID = 0x0E37, yPlacement = 12 });
+        features.MarkToMarkAdjustmentRecords.Add(new MarkAdjustmentRecord { baseGlyphID = 0x0E37, markGlyphID = 0x0E48, yPlacement = 30 });
+        var t = Text("\u0e0a\u0e37\u0e48\u0e2d");
+        Assert.Equal(81 * 36 / 90f, t.textInfo.lineInfo[0].ascender, 3);
+        Plugin._markLiftsLine.Value = true;
+        try
+        {
+            t.ForceMeshUpdate();
+            Assert.Equal((81 + 30) * 36 / 90f, t.textInfo.lineInfo[0].ascender, 3);
+        }
+        finally { Plugin._markLiftsLine.Value = false; }
     }
 }
 
