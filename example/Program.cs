@@ -1,5 +1,5 @@
 // The host's part and no more: a small game scene of fonts and texts, the plugin started as BepInEx
-// starts it, game time advanced past a minute, a scene load, then each text as it now stands.
+// starts it, game time advanced past a minute, a scene load, then each text as it is laid out now.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -63,7 +63,8 @@ SceneManager.LoadScene("Main");
 
 foreach (TMP_Text t in Resources.FindObjectsOfTypeAll<TMP_Text>())
 {
+    var shown = new string(t.textInfo.characterInfo.Select(ci => ci.character).ToArray());
     var lines = t.textInfo.lineInfo.Select(l => l.ascender.ToString("F1"));
     var thaiFrom = t.textInfo.characterInfo.Where(ci => ci.character >= 0x0E00 && ci.character <= 0x0E7F).Select(ci => ci.fontAsset?.name).Distinct();
-    Console.WriteLine($"{t.name}: '{t.text}' align={t.alignment} ascender=[{string.Join(", ", lines)}] Thai from [{string.Join(", ", thaiFrom)}]");
+    Console.WriteLine($"{t.name}: '{shown}' align={t.alignment} ascender=[{string.Join(", ", lines)}] Thai from [{string.Join(", ", thaiFrom)}]");
 }
