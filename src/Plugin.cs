@@ -207,7 +207,7 @@ namespace DressmakerThai
 
         // The OpenType "mark" and "mkmk" feature tags.
         internal static readonly OTL_FeatureTag[] MarkFeatures = {
-            (OTL_FeatureTag)0x6d61726b, (OTL_FeatureTag)0x6d6b6d6b
+            OTL_FeatureTag.mark, OTL_FeatureTag.mkmk
         };
 
         static readonly System.Reflection.FieldInfo ActiveFeatures =
@@ -232,7 +232,7 @@ namespace DressmakerThai
                 {
                     // Once a text has both tags it is skipped, so the swept count falls to 0 after
                     // the first rounds. That is why it is logged only during rounds 1 to 5.
-                    if (!fl.Contains((OTL_FeatureTag)0x6d61726b) || !fl.Contains((OTL_FeatureTag)0x6d6b6d6b))
+                    if (!fl.Contains(OTL_FeatureTag.mark) || !fl.Contains(OTL_FeatureTag.mkmk))
                     {
                         EnableMarkFeatures(fl);
                         // ForceMeshUpdate can throw on a text that is not ready. SetAllDirty
@@ -309,7 +309,7 @@ namespace DressmakerThai
                 {
                     tc++;
                     var fl = ActiveFeatures?.GetValue(t) as List<OTL_FeatureTag>;
-                    if (fl != null && fl.Contains((OTL_FeatureTag)0x6d61726b)) withFeat++;
+                    if (fl != null && fl.Contains(OTL_FeatureTag.mark)) withFeat++;
                     string s = t.text;
                     if (HasThai(s))
                     {
