@@ -19,7 +19,7 @@ namespace DressmakerThai
     [BepInPlugin("selbevik.dressmaker.thai", "Dressmaker Thai", "2.1.0")]
     public class Plugin : BaseUnityPlugin
     {
-        internal static BepInEx.Logging.ManualLogSource L;
+        internal static BepInEx.Logging.ManualLogSource Log;
         internal static string PluginDir;
         private const string FontFile = "Mali-Regular.ttf";
 
@@ -38,7 +38,7 @@ namespace DressmakerThai
 
         private void Awake()
         {
-            L = Logger;
+            Log = Logger;
             _markLiftsLine = Config.Bind("Font", "MarkLiftsLine", false,
                 "Let GPOS-positioned marks (stacked Thai tone marks) raise the line's ascender, as stock TMP does. " +
                 "Off: a word like ชื่อ no longer pushes its line down or spreads line spacing.");
@@ -53,7 +53,7 @@ namespace DressmakerThai
             // Patches go in before the Thai font exists, so other fonts are blocked from caching
             // Thai glyphs from the start.
             new Harmony("selbevik.dressmaker.thai").PatchAll(typeof(Plugin).Assembly);
-            L.LogInfo("[DressmakerThai] patches applied");
+            Log.LogInfo("[DressmakerThai] patches applied");
             StartCoroutine(MainLoop());
         }
 
@@ -81,9 +81,9 @@ namespace DressmakerThai
                     RefreshThaiText();
                 }
                 if (rewired > 0)
-                    L.LogInfo("[DressmakerThai] fallback chains updated on " + rewired + " font asset(s)");
+                    Log.LogInfo("[DressmakerThai] fallback chains updated on " + rewired + " font asset(s)");
                 if (swept > 0 && rounds <= 5)
-                    L.LogInfo("[DressmakerThai] mark/mkmk enabled on " + swept + " text component(s)");
+                    Log.LogInfo("[DressmakerThai] mark/mkmk enabled on " + swept + " text component(s)");
                 // Round n starts about 2(n-1) seconds after the font is created, so diagnostics
                 // appear after roughly 4, 18 and 58 seconds.
                 if (rounds == 3 || rounds == 10 || rounds == 30) LogDiagnostics();
@@ -98,10 +98,10 @@ namespace DressmakerThai
             try
             {
                 string ttf = Path.Combine(PluginDir, FontFile);
-                if (!File.Exists(ttf)) { L.LogError("font missing: " + ttf); return; }
+                if (!File.Exists(ttf)) { Log.LogError("font missing: " + ttf); return; }
                 TMP_FontAsset fa = TMP_FontAsset.CreateFontAsset(ttf, 0, 90, 9,
                     GlyphRenderMode.SDFAA, 1024, 1024);
-                if (fa == null) { L.LogWarning("CreateFontAsset returned null"); return; }
+                if (fa == null) { Log.LogWarning("CreateFontAsset returned null"); return; }
                 fa.name = "Mali SDF (DressmakerThai)";
                 // Needed so the font's feature tables, including the mark adjustment records, are
                 // imported.
@@ -114,13 +114,13 @@ namespace DressmakerThai
                     // descentLine becomes -36.
                     float size = fi.pointSize > 0 ? fi.pointSize : 90f;
                     // The original em values are kept only for the log line.
-                    float to = fi.ascentLine / size, doo = fi.descentLine / size;
+                    float oldAscent = fi.ascentLine / size, oldDescent = fi.descentLine / size;
                     fi.ascentLine = _ascentEm.Value * size;
                     // Abs lets a negative configured descent behave like a positive one; TMP's
                     // descent line lies below the baseline, hence the sign.
                     fi.descentLine = -System.Math.Abs(_descentEm.Value) * size;
                     fa.faceInfo = fi;
-                    L.LogInfo($"[DressmakerThai] Mali metrics: ascent {to:F3}->{fi.ascentLine / size:F3}em, descent {doo:F3}->{fi.descentLine / size:F3}em");
+                    Log.LogInfo($"[DressmakerThai] Mali metrics: ascent {oldAscent:F3}->{fi.ascentLine / size:F3}em, descent {oldDescent:F3}->{fi.descentLine / size:F3}em");
                 }
                 ThaiFont = fa;
                 // Put the Thai font first in the global fallback list; the
@@ -134,9 +134,9 @@ namespace DressmakerThai
                     AccessTools.Field(typeof(TMP_Settings), "m_fallbackFontAssets")?.SetValue(TMP_Settings.instance, fbs);
                 }
                 if (!fbs.Contains(fa)) fbs.Insert(0, fa);
-                L.LogInfo("[DressmakerThai] Mali font asset created");
+                Log.LogInfo("[DressmakerThai] Mali font asset created");
             }
-            catch (Exception e) { L.LogError("CreateThaiFont: " + e); }
+            catch (Exception e) { Log.LogError("CreateThaiFont: " + e); }
         }
 
         private static bool IsOldThaiFont(TMP_FontAsset fa) =>
@@ -169,10 +169,10 @@ namespace DressmakerThai
                     StripThai(fa);
                     var fi = fa.faceInfo;
                     if (fi.pointSize > 0)
-                        L.LogInfo($"[DressmakerThai] font '{fa.name}' ascent={fi.ascentLine / fi.pointSize:F3}em descent={fi.descentLine / fi.pointSize:F3}em");
+                        Log.LogInfo($"[DressmakerThai] font '{fa.name}' ascent={fi.ascentLine / fi.pointSize:F3}em descent={fi.descentLine / fi.pointSize:F3}em");
                     c++;
                 }
-                catch (Exception e) { L.LogError("RewireFallbacks " + fa.name + ": " + e); }
+                catch (Exception e) { Log.LogError("RewireFallbacks " + fa.name + ": " + e); }
             }
             return c;
         }
@@ -202,7 +202,7 @@ namespace DressmakerThai
                 }
             }
             if (hidden > 0)
-                L.LogInfo($"[DressmakerThai] '{fa.name}': hid {hidden} Thai/PUA glyphs from the old font");
+                Log.LogInfo($"[DressmakerThai] '{fa.name}': hid {hidden} Thai/PUA glyphs from the old font");
         }
 
         // The OpenType "mark" and "mkmk" feature tags.
@@ -266,25 +266,25 @@ namespace DressmakerThai
                 AccessTools.Method(typeof(TMP_FontAsset), "InitializeMarkToMarkAdjustmentRecordsLookupDictionary", null, null)?.Invoke(ThaiFont, null);
                 return true;
             }
-            catch (Exception e) { L.LogError("ReimportFontFeatures: " + e); return false; }
+            catch (Exception e) { Log.LogError("ReimportFontFeatures: " + e); return false; }
         }
 
         static void LogDiagnostics()
         {
             try
             {
-                L.LogInfo($"[DressmakerThai] diag: getFontFeaturesAtRuntime={TMP_Settings.getFontFeaturesAtRuntime}");
+                Log.LogInfo($"[DressmakerThai] diag: getFontFeaturesAtRuntime={TMP_Settings.getFontFeaturesAtRuntime}");
                 if (ThaiFont != null)
                 {
                     var ff = ThaiFont.fontFeatureTable;
-                    L.LogInfo($"[DressmakerThai] diag: ThaiFont glyphs={ThaiFont.glyphTable?.Count} " +
+                    Log.LogInfo($"[DressmakerThai] diag: ThaiFont glyphs={ThaiFont.glyphTable?.Count} " +
                         $"markToBase={ff?.MarkToBaseAdjustmentRecords?.Count ?? -1} markToMark={ff?.MarkToMarkAdjustmentRecords?.Count ?? -1}");
                 }
                 foreach (TMP_FontAsset fa in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
                 {
                     if (fa == null) continue;
                     int thai = 0, pua = 0;
-                    var ownerCount = new HashSet<string>();
+                    var owners = new HashSet<string>();
                     if (fa.characterLookupTable != null)
                         foreach (var kv in fa.characterLookupTable)
                         {
@@ -292,15 +292,15 @@ namespace DressmakerThai
                             if (u >= 0x0e00 && u <= 0x0e7f) thai++;
                             else if (u >= 0xF700 && u <= 0xF71A) { pua++; }
                             else continue;
-                            ownerCount.Add(kv.Value?.textAsset != null ? kv.Value.textAsset.name : "null");
+                            owners.Add(kv.Value?.textAsset != null ? kv.Value.textAsset.name : "null");
                         }
-                    if (ownerCount.Count > 0)
-                        L.LogInfo("[DressmakerThai] diag   '" + fa.name + "' Thai entries owned by [" +
-                            string.Join(", ", ownerCount) + "] src=" + (fa.sourceFontFile?.name));
+                    if (owners.Count > 0)
+                        Log.LogInfo("[DressmakerThai] diag   '" + fa.name + "' Thai entries owned by [" +
+                            string.Join(", ", owners) + "] src=" + (fa.sourceFontFile?.name));
                     var fbs = new List<string>();
                     if (fa.fallbackFontAssetTable != null)
                         foreach (var f in fa.fallbackFontAssetTable) fbs.Add(f == null ? "null" : f.name);
-                    L.LogInfo($"[DressmakerThai] diag font '{fa.name}' mode={fa.atlasPopulationMode} chars={fa.characterLookupTable?.Count} " +
+                    Log.LogInfo($"[DressmakerThai] diag font '{fa.name}' mode={fa.atlasPopulationMode} chars={fa.characterLookupTable?.Count} " +
                         $"thai={thai} pua={pua} fallbacks=[{string.Join(", ", fbs)}]");
                 }
                 // which font assets supply the glyphs of texts containing Thai?
@@ -328,13 +328,13 @@ namespace DressmakerThai
                                         owners.Add((ci.fontAsset != null ? ci.fontAsset.name : "null") + "/" + ((int)ci.character).ToString("X"));
                                     if (owners.Count >= 3) break;
                                 }
-                            L.LogInfo("[DressmakerThai] diag text font=" + t.font?.name + " src=" + t.font?.sourceFontFile?.name +
+                            Log.LogInfo("[DressmakerThai] diag text font=" + t.font?.name + " src=" + t.font?.sourceFontFile?.name +
                                 " obj=" + t.gameObject.name + " '" + Short(Normalize(s)) + "' raw=" + ((int)s[0]).ToString("X") +
                                 " glyphsFrom=[" + string.Join(",", owners) + "]");
                         }
                     }
                 }
-                L.LogInfo($"[DressmakerThai] diag: TMP_Text {withFeat}/{tc} have mark+mkmk, {withThai} contain Thai");
+                Log.LogInfo($"[DressmakerThai] diag: TMP_Text {withFeat}/{tc} have mark+mkmk, {withThai} contain Thai");
                 // Which text controls render Thai glyphs belonging to a different font asset?
                 int foreign = 0;
                 foreach (TMP_Text t in Resources.FindObjectsOfTypeAll<TMP_Text>())
@@ -348,7 +348,7 @@ namespace DressmakerThai
                         {
                             foreign++;
                             if (foreign <= 10)
-                                L.LogWarning("[DressmakerThai] diag FOREIGN '" + Short(Normalize(t.text)) +
+                                Log.LogWarning("[DressmakerThai] diag FOREIGN '" + Short(Normalize(t.text)) +
                                     "' obj=" + t.gameObject.name + " type=" + t.GetType().Name + " font=" + t.font?.name +
                                     " glyphFrom=" + (ci.fontAsset != null ? ci.fontAsset.name : "null") +
                                     $" mode={ci.fontAsset?.atlasPopulationMode} active={t.isActiveAndEnabled}");
@@ -358,9 +358,9 @@ namespace DressmakerThai
                         }
                     }
                 }
-                L.LogInfo($"[DressmakerThai] diag: {foreign} Thai text component(s) not using the mod's Thai font");
+                Log.LogInfo($"[DressmakerThai] diag: {foreign} Thai text component(s) not using the mod's Thai font");
             }
-            catch (Exception e) { L.LogError("diag: " + e); }
+            catch (Exception e) { Log.LogError("diag: " + e); }
         }
 
         private static string Short(string s)
@@ -393,7 +393,7 @@ namespace DressmakerThai
                     foreach (TMP_Text c in root != null ? root.GetComponentsInChildren<TMP_Text>() : new[] { t })
                         DumpOne(c);
                 }
-                catch (Exception e) { L.LogError("dump: " + e); }
+                catch (Exception e) { Log.LogError("dump: " + e); }
             }
         }
 
@@ -404,14 +404,12 @@ namespace DressmakerThai
             var lines = new List<string>();
             for (int i = 0; ti != null && i < ti.lineCount && i < 4; i++)
             {
-                // This L is the line info. The L used for logging after the loop is the plugin's
-                // logger.
-                var L = ti.lineInfo[i];
-                lines.Add($"L{i}[{L.firstCharacterIndex}-{L.lastCharacterIndex} base={L.baseline:F1} asc={L.ascender:F1} desc={L.descender:F1}]");
+                var line = ti.lineInfo[i];
+                lines.Add($"L{i}[{line.firstCharacterIndex}-{line.lastCharacterIndex} base={line.baseline:F1} asc={line.ascender:F1} desc={line.descender:F1}]");
             }
             string path = t.name;
             for (var p = t.transform.parent; p != null && path.Length < 120; p = p.parent) path = p.name + "/" + path;
-            L.LogInfo("[DressmakerThai] dump '" + Short(Normalize(t.text)) + "' path=" + path +
+            Log.LogInfo("[DressmakerThai] dump '" + Short(Normalize(t.text)) + "' path=" + path +
                 " type=" + t.GetType().Name + " " +
                 $"align={t.alignment} size={t.fontSize:F1} auto={t.enableAutoSizing}({t.fontSizeMin:F0}-{t.fontSizeMax:F0}) wrap={t.textWrappingMode} " +
                 $"overflow={t.overflowMode} rect={rc.rect.width:F0}x{rc.rect.height:F0} pos={rc.anchoredPosition} pivot={rc.pivot} " +
@@ -553,13 +551,13 @@ namespace DressmakerThai
     [HarmonyPatch(typeof(TMP_Text), "LoadDefaultSettings")]
     static class Patch_LoadDefaultSettings
     {
-        static readonly System.Reflection.FieldInfo F =
+        static readonly System.Reflection.FieldInfo ActiveFeatures =
             AccessTools.Field(typeof(TMP_Text), "m_ActiveFontFeatures");
         static void Postfix(TMP_Text __instance)
         {
             // Runs after the defaults are loaded, so the tags are added on top of whatever the
             // defaults supplied.
-            if (F?.GetValue(__instance) is List<OTL_FeatureTag> fl) Plugin.EnableMarkFeatures(fl);
+            if (ActiveFeatures?.GetValue(__instance) is List<OTL_FeatureTag> fl) Plugin.EnableMarkFeatures(fl);
         }
     }
 
@@ -587,7 +585,7 @@ namespace DressmakerThai
             VAlign(__instance) = VerticalAlignmentOptions.Middle;
             // Logging stops after 40 switches.
             if (_logged++ < 40)
-                Plugin.L.LogInfo("[DressmakerThai] midline->middle: " + __instance.gameObject.name +
+                Plugin.Log.LogInfo("[DressmakerThai] midline->middle: " + __instance.gameObject.name +
                     " '" + __instance.text.Replace("\u200b", "").Replace("\n", " ") + "'");
         }
     }

@@ -24,10 +24,10 @@ namespace DressmakerThai
             try
             {
                 _texts = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path));
-                Plugin.L.LogInfo("[DressmakerThai] " + _texts.Count + " translations loaded");
+                Plugin.Log.LogInfo("[DressmakerThai] " + _texts.Count + " translations loaded");
             }
             // A missing or malformed file leaves every game text as it is.
-            catch (Exception e) { _texts = new Dictionary<string, string>(); Plugin.L.LogError("translations: " + e.Message); }
+            catch (Exception e) { _texts = new Dictionary<string, string>(); Plugin.Log.LogError("translations: " + e.Message); }
             // Texts a scene brings with it are set without going through the text setter.
             SceneManager.sceneLoaded += (scene, mode) =>
             {
