@@ -7,10 +7,8 @@ using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.TextCore;
 using UnityEngine.TextCore.LowLevel;
 
@@ -118,7 +116,7 @@ namespace DressmakerThai
                     fi.ascentLine = _ascentEm.Value * size;
                     // Abs lets a negative configured descent behave like a positive one; TMP's
                     // descent line lies below the baseline, hence the sign.
-                    fi.descentLine = -System.Math.Abs(_descentEm.Value) * size;
+                    fi.descentLine = -Math.Abs(_descentEm.Value) * size;
                     fa.faceInfo = fi;
                     Log.LogInfo($"[DressmakerThai] Mali metrics: ascent {oldAscent:F3}->{fi.ascentLine / size:F3}em, descent {oldDescent:F3}->{fi.descentLine / size:F3}em");
                 }
@@ -210,7 +208,7 @@ namespace DressmakerThai
             OTL_FeatureTag.mark, OTL_FeatureTag.mkmk
         };
 
-        static readonly System.Reflection.FieldInfo ActiveFeatures =
+        static readonly FieldInfo ActiveFeatures =
             AccessTools.Field(typeof(TMP_Text), "m_ActiveFontFeatures");
 
         internal static void EnableMarkFeatures(List<OTL_FeatureTag> features)
@@ -261,9 +259,9 @@ namespace DressmakerThai
             {
                 // Methods missing from this TMP build are skipped through the null-conditional,
                 // and the call still returns true.
-                AccessTools.Method(typeof(TMP_FontAsset), "ImportFontFeatures", null, null)?.Invoke(ThaiFont, null);
-                AccessTools.Method(typeof(TMP_FontAsset), "InitializeMarkToBaseAdjustmentRecordsLookupDictionary", null, null)?.Invoke(ThaiFont, null);
-                AccessTools.Method(typeof(TMP_FontAsset), "InitializeMarkToMarkAdjustmentRecordsLookupDictionary", null, null)?.Invoke(ThaiFont, null);
+                AccessTools.Method(typeof(TMP_FontAsset), "ImportFontFeatures")?.Invoke(ThaiFont, null);
+                AccessTools.Method(typeof(TMP_FontAsset), "InitializeMarkToBaseAdjustmentRecordsLookupDictionary")?.Invoke(ThaiFont, null);
+                AccessTools.Method(typeof(TMP_FontAsset), "InitializeMarkToMarkAdjustmentRecordsLookupDictionary")?.Invoke(ThaiFont, null);
                 return true;
             }
             catch (Exception e) { Log.LogError("ReimportFontFeatures: " + e); return false; }
@@ -551,7 +549,7 @@ namespace DressmakerThai
     [HarmonyPatch(typeof(TMP_Text), "LoadDefaultSettings")]
     static class Patch_LoadDefaultSettings
     {
-        static readonly System.Reflection.FieldInfo ActiveFeatures =
+        static readonly FieldInfo ActiveFeatures =
             AccessTools.Field(typeof(TMP_Text), "m_ActiveFontFeatures");
         static void Postfix(TMP_Text __instance)
         {
@@ -569,7 +567,7 @@ namespace DressmakerThai
         static readonly AccessTools.FieldRef<TMP_Text, VerticalAlignmentOptions> VAlign =
             AccessTools.FieldRefAccess<TMP_Text, VerticalAlignmentOptions>("m_VerticalAlignment");
         static int _logged;
-        internal static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        internal static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (Type ty in new[] { typeof(TextMeshProUGUI), typeof(TextMeshPro) })
             {
