@@ -367,8 +367,6 @@ namespace DressmakerThai
             return s.Length > 30 ? s.Substring(0, 30) + "..." : s;
         }
 
-        // --- PUA -> Thai normalization ---
-
         static readonly HashSet<string> _dumped = new HashSet<string>();
 
         static void DumpMatchingText(string match)
@@ -424,6 +422,8 @@ namespace DressmakerThai
                 catch { /* text without a generator yet; next sweep */ }
             }
         }
+
+        // --- PUA -> Thai normalization ---
 
         internal static bool IsPua(char c) =>
             (c >= '\uf700' && c <= '\uf71a');
