@@ -208,7 +208,7 @@ namespace DressmakerThai
             OTL_FeatureTag.mark, OTL_FeatureTag.mkmk
         };
 
-        static readonly FieldInfo ActiveFeatures =
+        internal static readonly FieldInfo ActiveFeatures =
             AccessTools.Field(typeof(TMP_Text), "m_ActiveFontFeatures");
 
         internal static void EnableMarkFeatures(List<OTL_FeatureTag> features)
@@ -549,13 +549,11 @@ namespace DressmakerThai
     [HarmonyPatch(typeof(TMP_Text), "LoadDefaultSettings")]
     static class Patch_LoadDefaultSettings
     {
-        static readonly FieldInfo ActiveFeatures =
-            AccessTools.Field(typeof(TMP_Text), "m_ActiveFontFeatures");
         static void Postfix(TMP_Text __instance)
         {
             // Runs after the defaults are loaded, so the tags are added on top of whatever the
             // defaults supplied.
-            if (ActiveFeatures?.GetValue(__instance) is List<OTL_FeatureTag> fl) Plugin.EnableMarkFeatures(fl);
+            if (Plugin.ActiveFeatures?.GetValue(__instance) is List<OTL_FeatureTag> fl) Plugin.EnableMarkFeatures(fl);
         }
     }
 
